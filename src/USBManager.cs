@@ -44,9 +44,11 @@ public class USBManager : MonoBehaviour
         try
         {
             serialPort = new SerialPort(portName, 115200);
-            serialPort.ReadTimeout = 1;
+            serialPort.ReadTimeout = 10;
             serialPort.WriteTimeout = 500;
             serialPort.Open();
+            // What the device sent to an earlier connection is not this one's.
+            serialPort.DiscardInBuffer();
             receivedCount = 0;
             return true;
         }

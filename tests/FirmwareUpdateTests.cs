@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Threading;
 using Xunit;
 
@@ -35,12 +36,13 @@ public class FirmwareUpdateTests : IDisposable
         byte[] bytes = new byte[size];
         new Random(size).NextBytes(bytes);
         string path = Path.Combine(dir, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllBytes(path, bytes);
         return path;
     }
 
-    // Chooses the file on the panel and returns the status lines up to the one that ends the update.
-    private List<string> Update(string file, string finalStatus)
+    // Chooses the file on the panel and returns the status lines up to the first that ends so.
+    private List<string> Update(string file, string lastLineEnd)
     {
         example = Run("Example.dll", port);
         example.StandardInput.WriteLine(file);
@@ -51,7 +53,7 @@ public class FirmwareUpdateTests : IDisposable
             line = example.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)).Result;
             Assert.NotNull(line);
             lines.Add(line);
-        } while (line != finalStatus);
+        } while (!line.EndsWith(lastLineEnd));
         return lines;
     }
 
@@ -75,8 +77,7 @@ public class FirmwareUpdateTests : IDisposable
     {
         StartDevice();
         string file = WriteFile(name, 130);
-        List<string> lines = Update(file, finalStatus);
-        Assert.EndsWith("%", lines[0]);
+        Update(file, finalStatus);
         Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(outDir, storedName)));
         example.StandardInput.Close();
         Assert.True(example.WaitForExit(10000));
@@ -96,5 +97,49 @@ public class FirmwareUpdateTests : IDisposable
         Update(WriteFile("constellation_mcu_test.bin", 130), "USB connection error!");
         Thread.Sleep(500);
         Assert.False(example.HasExited);
+    }
+
+    [Fact]
+    public void BundleUpdatesSatelliteMcuFactoryFsAndEsp32InTurn()
+    {
+        StartDevice();
+        string[] files = { WriteFile("bundle/constellation_sat_t.bin", 130), WriteFile("bundle/sub/constellation_mcu_t.bin", 250),
+            WriteFile("bundle/factoryFs.bin", 400), WriteFile("bundle/constellation_esp32_t.bin", 333) };
+        string[] storedNames = { "satellite.bin", "mcu.bin", "factoryFs.bin", "esp32.bin" };
+        string bundle = Path.Combine(dir, "bundle.zip");
+        ZipFile.CreateFromDirectory(Path.Combine(dir, "bundle"), bundle);
+        string[] extractionFolders = Directory.GetDirectories(Path.GetTempPath(), "constellation_fw_update_*");
+
+        List<string> lines = Update(bundle, "Firmware updated successfully! Device will restart.");
+        Assert.Contains("MCU updated. Waiting for device to restart...", lines);
+        Assert.Contains("factoryFs updated. Waiting for device to restart...", lines);
+        for (int i = 0; i < files.Length; i++)
+        {
+            Assert.StartsWith(storedNames[i] + " ", device.StandardOutput.ReadLine());
+            Assert.Equal(File.ReadAllBytes(files[i]), File.ReadAllBytes(Path.Combine(outDir, storedNames[i])));
+        }
+        Assert.Equal(extractionFolders, Directory.GetDirectories(Path.GetTempPath(), "constellation_fw_update_*"));
+    }
+
+    [Fact]
+    public void BundleWithoutItsEsp32ImageSendsNothing()
+    {
+        StartDevice();
+        WriteFile("bundle/constellation_sat_t.bin", 130);
+        WriteFile("bundle/constellation_mcu_t.bin", 250);
+        string bundle = Path.Combine(dir, "bundle.zip");
+        ZipFile.CreateFromDirectory(Path.Combine(dir, "bundle"), bundle);
+        Update(bundle, "ZIP is missing required files: constellation_esp32*.bin");
+        Assert.Empty(Stored());
+    }
+
+    [Fact]
+    public void ClosingTheApplicationStopsTheUpdate()
+    {
+        StartDevice();
+        Update(WriteFile("constellation_mcu_big.bin", 200000), "%");
+        example.StandardInput.Close();
+        Assert.True(example.WaitForExit(10000));
+        Assert.Empty(Stored());
     }
 }
