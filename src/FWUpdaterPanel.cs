@@ -4,7 +4,6 @@ public class FWUpdaterPanel : MonoBehaviour
 {
     // Written by the firmware update threads, shown on the panel.
     public static string statusText = "";
-    [HideInInspector]
     public bool firmwareUpdateRequest = false;
     private static FWUpdaterPanel _instance = null;
 

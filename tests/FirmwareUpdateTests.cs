@@ -118,6 +118,8 @@ public class FirmwareUpdateTests : IDisposable
             Assert.StartsWith(storedNames[i] + " ", device.StandardOutput.ReadLine());
             Assert.Equal(File.ReadAllBytes(files[i]), File.ReadAllBytes(Path.Combine(outDir, storedNames[i])));
         }
+        example.StandardInput.Close();
+        Assert.True(example.WaitForExit(10000));
         Assert.Equal(extractionFolders, Directory.GetDirectories(Path.GetTempPath(), "constellation_fw_update_*"));
     }
 
