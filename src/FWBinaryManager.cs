@@ -247,14 +247,13 @@ public class FWBinaryManager : MonoBehaviour
     // closeUsbOnComplete: if true, closes USB when done (use for last binary).
     private static bool updateSingleBinary(string binaryPath, CancellationToken token, bool closeUsbOnComplete)
     {
-        // The product name is taken after the last '/', and setDeviceToUpdate depends on it. A
-        // path that uses only '\' keeps its directories, so the prefix check fails.
+        // The product name is taken after the last '/' or '\', and setDeviceToUpdate depends on it.
         firmwarePath = binaryPath;
-        string[] tokens = binaryPath.Split(new[] { "/" }, System.StringSplitOptions.None);
+        string[] tokens = binaryPath.Split(new[] { "/", "\\" }, System.StringSplitOptions.None);
         localFirmwareProduct = tokens[tokens.Length - 1];
 
         // Clears per-binary state so the previous image's reader, counters and flags do not carry
-        // over. The earlier reader is dropped without being closed.
+        // over. The earlier reader was closed when its call left the loop.
         Instance.firmwareBinary = null;
         Instance.firmwareBinaryReadPtr = 0;
         Instance.firmwareBinaryRemainingBytes = 0;
@@ -276,6 +275,7 @@ public class FWBinaryManager : MonoBehaviour
             if (token.IsCancellationRequested)
             {
                 updateState = UpdateState.idle;
+                if (Instance.firmwareBinary != null) { Instance.firmwareBinary.Close(); Instance.firmwareBinary = null; }
                 return false;
             }
             switch (updateState)
@@ -427,18 +427,19 @@ public class FWBinaryManager : MonoBehaviour
     // Updates factoryFs over CMD 0x67/0x68 protocol. Returns true on success.
     private static bool updateFactoryFs(string factoryFsPath, CancellationToken token)
     {
+        BinaryReader reader = null;
         try
         {
             firmwareFactoryFsUpgradeMode = true;
             CommManager.firmwareUpgradeMode = true;
 
             var fileStream = File.OpenRead(factoryFsPath);
-            var reader = new BinaryReader(fileStream);
+            reader = new BinaryReader(fileStream);
             // The size is cast to int, so images must be smaller than 2 GB.
             int fileSize = (int)reader.BaseStream.Length;
 
             // Send CMD_APP_FIRMWARE_FACTORYFS_REQUEST (0x67), packing total_size and filename
-            string[] tokens = factoryFsPath.Split(new[] { "/" }, System.StringSplitOptions.None);
+            string[] tokens = factoryFsPath.Split(new[] { "/", "\\" }, System.StringSplitOptions.None);
             string fileName = tokens[tokens.Length - 1];
             byte[] nameBytes = System.Text.Encoding.ASCII.GetBytes(fileName);
             byte[] reqCmd = new byte[64];
@@ -545,6 +546,7 @@ public class FWBinaryManager : MonoBehaviour
         catch (Exception e)
         {
             UnityEngine.Debug.LogError("factoryFs update exception: " + e.Message + "\n" + e.StackTrace);
+            reader?.Close();
             firmwareFactoryFsUpgradeMode = false;
             return false;
         }
@@ -780,7 +782,7 @@ public class FWBinaryManager : MonoBehaviour
                         UnityEngine.Debug.LogError("USB connection error!");
                     }
                 }
-                catch (System.TimeoutException){ UnityEngine.Debug.Log("System.TimeoutException in serial.ReadLine - " + Time.unscaledTime.ToString()); }
+                catch (System.TimeoutException){ UnityEngine.Debug.Log("System.TimeoutException in serial.ReadLine - " + System.Environment.TickCount.ToString()); }
                 catch (System.Exception e)
                 {
                     UnityEngine.Debug.Log("receiveUSBData(): USB exception caught!");

@@ -27,7 +27,7 @@ public class FWUpdaterPanel : MonoBehaviour
     public void onUpdateButtonPressed(string path)
     {
         FWBinaryManager.firmwarePath = path;
-        string[] tokens = path.Split(new[] { "/" }, System.StringSplitOptions.None);
+        string[] tokens = path.Split(new[] { "/", "\\" }, System.StringSplitOptions.None);
         FWBinaryManager.localFirmwareProduct = tokens[tokens.Length - 1];
         FWBinaryManager.isZipMode = path.EndsWith(".zip");
         firmwareUpdateRequest = true;

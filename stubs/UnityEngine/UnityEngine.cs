@@ -2,7 +2,6 @@
 // example call, so that they build and run outside Unity.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
 
 namespace UnityEngine.Networking { }
@@ -76,12 +75,6 @@ namespace UnityEngine
         public static void Log(object message) { Console.Error.WriteLine(message); }
         public static void LogWarning(object message) { Console.Error.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
-    }
-
-    public static class Time
-    {
-        private static readonly Stopwatch clock = Stopwatch.StartNew();
-        public static float unscaledTime { get { return (float)clock.Elapsed.TotalSeconds; } }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
