@@ -433,8 +433,7 @@ public class FWBinaryManager : MonoBehaviour
             firmwareFactoryFsUpgradeMode = true;
             CommManager.firmwareUpgradeMode = true;
 
-            var fileStream = File.OpenRead(factoryFsPath);
-            reader = new BinaryReader(fileStream);
+            reader = new BinaryReader(File.OpenRead(factoryFsPath));
             // The size is cast to int, so images must be smaller than 2 GB.
             int fileSize = (int)reader.BaseStream.Length;
 
@@ -886,8 +885,7 @@ public class FWBinaryManager : MonoBehaviour
         sendData[0] = getFirmwareCommandToUpdate();
         for (int i=1; i<60; i++)
         {
-            byte bin_byte = firmwareBinary.ReadByte();
-            sendData[i] = bin_byte;
+            sendData[i] = firmwareBinary.ReadByte();
             firmwareBinaryReadPtr++;
             firmwareBinaryRemainingBytes--;
         }
@@ -909,8 +907,7 @@ public class FWBinaryManager : MonoBehaviour
         sendData[0] = getFirmwareCommandToUpdate();
         for (int i=1; i<packetSize; i++)
         {
-            byte bin_byte = firmwareBinary.ReadByte();
-            sendData[i] = bin_byte;
+            sendData[i] = firmwareBinary.ReadByte();
             firmwareBinaryReadPtr++;
         }
         firmwareBinaryRemainingBytes = 0;
