@@ -288,7 +288,7 @@ public class FWBinaryManager : MonoBehaviour
 
                 case UpdateState.initUpdateProccess:
                     Instance.openFirmwareBinary();
-                    if ((Instance.firmwareBinary != null))
+                    if (Instance.firmwareBinary != null)
                     {
                         USBManager.Instance.flushFIFOs();
                         if (!Instance.setDeviceToUpdate())
@@ -675,7 +675,7 @@ public class FWBinaryManager : MonoBehaviour
                 case UpdateState.initUpdateProccess:
                     UnityEngine.Debug.Log("Entered initUpdateProccess...");
                     Instance.openFirmwareBinary();
-                    if ((Instance.firmwareBinary != null))
+                    if (Instance.firmwareBinary != null)
                     {
                         UnityEngine.Debug.Log("UpdateState.initUpdateProccess: firmware file opened successfully!");
                         CommManager.firmwareUpgradeMode = true;
